@@ -72,6 +72,7 @@ namespace ServoUpdater
             {
                 // error
                 Message.Show(Message.TYPE.ERROR_WRITE);
+                button1.Enabled = true;
                 sbus.ClosePort();
                 return;
             }
@@ -81,6 +82,7 @@ namespace ServoUpdater
             {
                 // error
                 Message.Show(Message.TYPE.ERROR_WRITE);
+                button1.Enabled = true;
                 sbus.ClosePort();
                 return;
             }
@@ -94,6 +96,7 @@ namespace ServoUpdater
             {
                 // error
                 Message.Show(Message.TYPE.ERROR_WRITE);
+                button1.Enabled = true;
                 return;
             }
 
@@ -101,6 +104,7 @@ namespace ServoUpdater
             {
                 // error
                 Message.Show(Message.TYPE.ERROR_WRITE);
+                button1.Enabled = true;
                 isp.ClosePort();
                 return;
             }
@@ -109,6 +113,7 @@ namespace ServoUpdater
             {
                 // error
                 Message.Show(Message.TYPE.ERROR_WRITE);
+                button1.Enabled = true;
                 isp.ClosePort();
                 return;
             }
@@ -138,6 +143,7 @@ namespace ServoUpdater
             {
                 // error
                 Message.Show(Message.TYPE.ERROR_WRITE);
+                button1.Enabled = true;
                 isp.ClosePort();
                 return;
             }
@@ -151,6 +157,7 @@ namespace ServoUpdater
                 {
                     // error
                     Message.Show(Message.TYPE.ERROR_WRITE);
+                    button1.Enabled = true;
                     isp.ClosePort();
                     return;
                 }
@@ -175,6 +182,7 @@ namespace ServoUpdater
             {
                 // error
                 Message.Show(Message.TYPE.ERROR_WRITE);
+                button1.Enabled = true;
                 return;
             }
 
@@ -189,6 +197,7 @@ namespace ServoUpdater
                 {
                     // error
                     Message.Show(Message.TYPE.ERROR_WRITE);
+                    button1.Enabled = true;
                     sbus.ClosePort();
                     return;
                 }
