@@ -219,8 +219,7 @@ namespace ServoUpdater
 
         private DialogResult Infomation()
         {
-            DialogResult laOut =  DialogResult.OK;
-            return laOut;
+            return DialogResult.OK;
         }
     }
 }
