@@ -133,9 +133,8 @@ namespace ServoUpdater
 
             uint numBytesWritten = 0;
 
-            FTD2XX_NET.FTDI.FT_STATUS ftStatus = FTD2XX_NET.FTDI.FT_STATUS.FT_OK;
-            ftStatus = _ftdevice.Write(data, data.Length, ref numBytesWritten);
-            return ftStatus == FTD2XX_NET.FTDI.FT_STATUS.FT_OK ? true : false;
+            FTD2XX_NET.FTDI.FT_STATUS ftStatus = _ftdevice.Write(data, data.Length, ref numBytesWritten);
+            return ftStatus == FTD2XX_NET.FTDI.FT_STATUS.FT_OK;
         }
 
         /// <summary>
