@@ -151,7 +151,7 @@ namespace ServoUpdater
             // Blocks after the first call start at offset 48 and step by 56. For a 1000-byte file
             // the calls start at 48, 104, ... 944, seventeen in all. No block in this loop starts
             // below 48.
-            for (uint Address = 48; Address < bin_data.Length; Address = Address + 56)
+            for (uint Address = ISP.FIRST_DATA_SIZE; Address < bin_data.Length; Address = Address + ISP.NEXT_DATA_SIZE)
             {
                 if (!isp.UpdateAPROM_AfterSecond(bin_data, Address))
                 {

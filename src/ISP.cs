@@ -20,9 +20,9 @@ namespace ServoUpdater
         // パケット長
         const int PACKET_SIZE = 64;
         // 最初のパケットのデータ長
-        const int FIRST_DATA_SIZE = 48;
+        public const int FIRST_DATA_SIZE = 48;
         // 2番目以降のパケットのデータ長
-        const int NEXT_DATA_SIZE = 56;
+        public const int NEXT_DATA_SIZE = 56;
 
         /// <summary>
         /// USB通信クラス
